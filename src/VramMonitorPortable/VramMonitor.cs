@@ -21,7 +21,7 @@ namespace VramMonitorPortable
     /// </summary>
     internal sealed class VramCounter : IDisposable
     {
-        private const uint Success = 0, NewData = 1, MoreData = 0x80000BF2, FormatDouble = 0x00000200;
+        private const uint Success = 0, NewData = 1, MoreData = 0x800007D2, FormatDouble = 0x00000200;
         private readonly IntPtr query;
         private readonly List<CounterEntry> counters = new List<CounterEntry>();
 
