@@ -10,7 +10,7 @@ namespace VramMonitorPortable.Tests
 {
     public class DashboardTests : IDisposable
     {
-        private static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.ini");
+        internal static readonly string ConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.ini");
 
         public DashboardTests() { Dispose(); }
 
@@ -19,6 +19,7 @@ namespace VramMonitorPortable.Tests
             if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath);
             File.Delete(ConfigPath);
             File.Delete(ConfigPath + ".bak");
+            OverlayConfiguration.SaveBlocked = false;
         }
 
         private static T Find<T>(Control form, Func<T, bool> match) where T : Control
