@@ -48,6 +48,17 @@ namespace VramMonitorPortable.Tests
         }
 
         [Fact]
+        public void ClosingHidesToTheTrayAndExitEndsTheProgram()
+        {
+            var form = new VramForm();
+            form.Show();
+            form.Close();
+            Assert.False(form.IsDisposed || form.Visible);
+            form.ExitApplication();
+            Assert.True(form.IsDisposed && form.Overlay.IsDisposed);
+        }
+
+        [Fact]
         public void UnreadableConfigIsLeftUntouchedAndSaidWhy()
         {
             Directory.CreateDirectory(ConfigPath);
