@@ -416,18 +416,18 @@ namespace VramMonitorPortable {
                     if (index <= 10) maxDigitWidth = Math.Max(maxDigitWidth, bounds[index].Width);
                 }
                 top = minTop;
-                float doublePadding, quadruplePadding;
+                float naturalAdvance, spaceWidth;
                 using (Drawing2D.GraphicsPath twoDigits = ModernTypography.TextPath("00", pixels))
                 using (Drawing2D.GraphicsPath twoSeparatedDigits = ModernTypography.TextPath("0 0", pixels)) {
-                    doublePadding = twoDigits.GetBounds().Width - bounds[0].Width;
+                    naturalAdvance = twoDigits.GetBounds().Width - bounds[0].Width;
                     // This is roughly the width of one space. A positive spacing counts in these
                     // units.
-                    quadruplePadding = twoSeparatedDigits.GetBounds().Width - twoDigits.GetBounds().Width;
+                    spaceWidth = twoSeparatedDigits.GetBounds().Width - twoDigits.GetBounds().Width;
                 }
                 // Each digit gets a fixed cell so values do not shift as they change. The cell is
                 // the larger of the natural advance ("00" minus one "0") and the widest glyph plus
                 // 4%. For example, at 100 px with a widest glyph of 50, the cell is at least 54.
-                digitAdvance = (int)Math.Ceiling(Math.Max(doublePadding, maxDigitWidth + pixels * 0.04f));
+                digitAdvance = (int)Math.Ceiling(Math.Max(naturalAdvance, maxDigitWidth + pixels * 0.04f));
                 // For example, 48 px gives a gap of 2. The gap is never below 1.
                 unitGap = Math.Max(1, (int)Math.Round(pixels / 24.0));
                 int powerWidth = PowerDigits * digitAdvance + unitGap + (int)Math.Ceiling(bounds[11].Width);
@@ -448,7 +448,7 @@ namespace VramMonitorPortable {
                         temperatureOrigin = new Point(1 + width - temperatureWidth, 1 + lineAdvance * -spacing);
                         height += lineAdvance * -spacing;
                     } else {
-                        int gap = (int)Math.Round(quadruplePadding * spacing);
+                        int gap = (int)Math.Round(spaceWidth * spacing);
                         temperatureOrigin = new Point(1 + powerWidth + gap, 1);
                         width = powerWidth + gap + temperatureWidth;
                     }
