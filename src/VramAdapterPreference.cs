@@ -43,15 +43,15 @@ internal sealed class GpuPciAddress
     internal static GpuPciAddress ParseNvml(string busId)
     {
         if (string.IsNullOrEmpty(busId)) return null;
-        string[] domain = busId.Split(':');
-        if (domain.Length != 3) return null;
-        string[] slot = domain[2].Split('.');
+        string[] fields = busId.Split(':');
+        if (fields.Length != 3) return null;
+        string[] slot = fields[2].Split('.');
         if (slot.Length != 2) return null;
         uint bus, device, function, ignored;
         NumberStyles hex = NumberStyles.AllowHexSpecifier;
         CultureInfo invariant = CultureInfo.InvariantCulture;
-        if (!uint.TryParse(domain[0], hex, invariant, out ignored)
-            || !uint.TryParse(domain[1], hex, invariant, out bus)
+        if (!uint.TryParse(fields[0], hex, invariant, out ignored)
+            || !uint.TryParse(fields[1], hex, invariant, out bus)
             || !uint.TryParse(slot[0], hex, invariant, out device)
             || !uint.TryParse(slot[1], hex, invariant, out function))
             return null;

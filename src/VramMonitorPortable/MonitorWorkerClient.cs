@@ -508,8 +508,8 @@ namespace VramMonitorPortable {
         protected override void OnPaint(PaintEventArgs e) {
             // Only the exact form "GPU a BRD b TMP c" gets the column layout. Any other text
             // paints as a normal Label.
-            string[] value = Text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            if (value.Length != 6 || value[0] != "GPU" || value[2] != "BRD" || value[4] != "TMP") {
+            string[] parts = Text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length != 6 || parts[0] != "GPU" || parts[2] != "BRD" || parts[4] != "TMP") {
                 base.OnPaint(e); return;
             }
             float third = ClientSize.Width / 3f;
@@ -521,8 +521,8 @@ namespace VramMonitorPortable {
                 Rectangle amount = new Rectangle(label.Right, 0, Math.Max(1, right - label.Right), Height);
                 const TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine |
                     TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
-                TextRenderer.DrawText(e.Graphics, value[item * 2], Font, label, ForeColor, flags);
-                TextRenderer.DrawText(e.Graphics, value[item * 2 + 1], Font, amount,
+                TextRenderer.DrawText(e.Graphics, parts[item * 2], Font, label, ForeColor, flags);
+                TextRenderer.DrawText(e.Graphics, parts[item * 2 + 1], Font, amount,
                     ForeColor, flags | TextFormatFlags.Right);
             }
         }
