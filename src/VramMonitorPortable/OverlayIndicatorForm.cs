@@ -245,13 +245,10 @@ namespace VramMonitorPortable
 
         private void DrawOverlay(Graphics graphics)
         {
-            int barThickness = renderBarThickness;
-            int maxLength = renderLength;
-            int markerGap = renderMarkerGap;
-            int rightAnchor = anchorLeft ? 0 : ClientSize.Width - barThickness;
+            int rightAnchor = anchorLeft ? 0 : ClientSize.Width - renderBarThickness;
             // For example, a 150 px length at 40% gives a 60 px bar.
-            int vramLength = (int)Math.Round(maxLength * vramPercent / 100.0);
-            int ramLength = (int)Math.Round(maxLength * ramPercent / 100.0);
+            int vramLength = (int)Math.Round(renderLength * vramPercent / 100.0);
+            int ramLength = (int)Math.Round(renderLength * ramPercent / 100.0);
             using (Brush vramBrush = new SolidBrush(vramColor))
             using (Brush ramBrush = new SolidBrush(ramColor))
             {
@@ -260,20 +257,20 @@ namespace VramMonitorPortable
                 // thickness so the corner counts as part of it.
                 if (vramLength > 0 && ramLength > 0)
                 {
-                    vramLength = Math.Max(barThickness, vramLength);
-                    ramLength = Math.Max(barThickness, ramLength);
+                    vramLength = Math.Max(renderBarThickness, vramLength);
+                    ramLength = Math.Max(renderBarThickness, ramLength);
                     if (anchorLeft)
-                    { if (vramLength > barThickness) graphics.FillRectangle(vramBrush, barThickness, 0, vramLength - barThickness, barThickness); }
-                    else { int vramStart = ClientSize.Width - vramLength; if (rightAnchor > vramStart) graphics.FillRectangle(vramBrush, vramStart, 0, rightAnchor - vramStart, barThickness); }
-                    if (ramLength > barThickness) graphics.FillRectangle(ramBrush, rightAnchor, barThickness, barThickness, ramLength - barThickness);
-                    if (anchorLeft) { graphics.FillPolygon(vramBrush, new[] { new Point(0, 0), new Point(barThickness, 0), new Point(barThickness, barThickness) }); graphics.FillPolygon(ramBrush, new[] { new Point(0, 0), new Point(barThickness, barThickness), new Point(0, barThickness) }); }
-                    else { graphics.FillPolygon(vramBrush, new[] { new Point(rightAnchor, 0), new Point(ClientSize.Width, 0), new Point(rightAnchor, barThickness) }); graphics.FillPolygon(ramBrush, new[] { new Point(ClientSize.Width, 0), new Point(ClientSize.Width, barThickness), new Point(rightAnchor, barThickness) }); }
+                    { if (vramLength > renderBarThickness) graphics.FillRectangle(vramBrush, renderBarThickness, 0, vramLength - renderBarThickness, renderBarThickness); }
+                    else { int vramStart = ClientSize.Width - vramLength; if (rightAnchor > vramStart) graphics.FillRectangle(vramBrush, vramStart, 0, rightAnchor - vramStart, renderBarThickness); }
+                    if (ramLength > renderBarThickness) graphics.FillRectangle(ramBrush, rightAnchor, renderBarThickness, renderBarThickness, ramLength - renderBarThickness);
+                    if (anchorLeft) { graphics.FillPolygon(vramBrush, new[] { new Point(0, 0), new Point(renderBarThickness, 0), new Point(renderBarThickness, renderBarThickness) }); graphics.FillPolygon(ramBrush, new[] { new Point(0, 0), new Point(renderBarThickness, renderBarThickness), new Point(0, renderBarThickness) }); }
+                    else { graphics.FillPolygon(vramBrush, new[] { new Point(rightAnchor, 0), new Point(ClientSize.Width, 0), new Point(rightAnchor, renderBarThickness) }); graphics.FillPolygon(ramBrush, new[] { new Point(ClientSize.Width, 0), new Point(ClientSize.Width, renderBarThickness), new Point(rightAnchor, renderBarThickness) }); }
                 }
-                else if (vramLength > 0) graphics.FillRectangle(vramBrush, anchorLeft ? 0 : ClientSize.Width - vramLength, 0, vramLength, barThickness);
-                else if (ramLength > 0) graphics.FillRectangle(ramBrush, rightAnchor, 0, barThickness, ramLength);
+                else if (vramLength > 0) graphics.FillRectangle(vramBrush, anchorLeft ? 0 : ClientSize.Width - vramLength, 0, vramLength, renderBarThickness);
+                else if (ramLength > 0) graphics.FillRectangle(ramBrush, rightAnchor, 0, renderBarThickness, ramLength);
                 // Fixed marker squares sit one gap past full length, showing where 100% ends.
-                graphics.FillRectangle(vramBrush, anchorLeft ? maxLength + markerGap : ClientSize.Width - maxLength - markerGap - barThickness, 0, barThickness, barThickness);
-                graphics.FillRectangle(ramBrush, rightAnchor, maxLength + markerGap, barThickness, barThickness);
+                graphics.FillRectangle(vramBrush, anchorLeft ? renderLength + renderMarkerGap : ClientSize.Width - renderLength - renderMarkerGap - renderBarThickness, 0, renderBarThickness, renderBarThickness);
+                graphics.FillRectangle(ramBrush, rightAnchor, renderLength + renderMarkerGap, renderBarThickness, renderBarThickness);
             }
             DrawGpuMetricText(graphics);
         }
